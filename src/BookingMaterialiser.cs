@@ -61,7 +61,7 @@ public sealed class BookingMaterialiser : IBookingMaterialiser
         await foreach (var (existing, _) in _plumber.ReadEventsOfType<MeetingBooked>(stream))
         {
             _logger.LogInformation("Booking {BookingId} is already materialised (event {CalendarEventId}); nothing repeated", id, existing.CalendarEventId);
-            return new MaterialisationResult(AlreadyMaterialised: true, CalendarEventId: existing.CalendarEventId, Booked: existing);
+            return new MaterialisationResult(WasAlreadyBooked: true, CalendarEventId: existing.CalendarEventId, Booked: existing);
         }
 
         // Tags are checked before the calendar is touched, so a too-large set fails with no event
@@ -142,7 +142,7 @@ public sealed class BookingMaterialiser : IBookingMaterialiser
         // result reports success even if the slot stays unconfirmed.
         await ConfirmSlotAsync(id, calendarEventId);
 
-        return new MaterialisationResult(AlreadyMaterialised: false, CalendarEventId: calendarEventId, Booked: booked);
+        return new MaterialisationResult(WasAlreadyBooked: false, CalendarEventId: calendarEventId, Booked: booked);
     }
 
     /// <summary>
@@ -169,7 +169,7 @@ public sealed class BookingMaterialiser : IBookingMaterialiser
         {
             // Repeating the cancel must not create a second cancellation fact.
             _logger.LogInformation("Cancel {BookingId}: already cancelled — a no-op, not a second fact", id);
-            // BookingFound still reports whether a booking was recorded, even though nothing is
+            // WasBooked still reports whether a booking was recorded, even though nothing is
             // done on this path.
             return new CancelResult(booked is not null, booked?.CalendarEventId, AlreadyCancelled: true);
         }
@@ -210,7 +210,7 @@ public sealed class BookingMaterialiser : IBookingMaterialiser
             // created but never recorded (the create path fails loudly when its append fails, so
             // this is rare). The hold is gone; there is no book status to flip here.
             _logger.LogInformation("Cancel {BookingId}: no MeetingBooked on the stream; hold released, nothing appended", id);
-            return new CancelResult(BookingFound: false, CalendarEventId: null, AlreadyCancelled: false);
+            return new CancelResult(WasBooked: false, CalendarEventId: null, AlreadyCancelled: false);
         }
 
         // This is reached only after the slot release succeeded. When the release fails, the
@@ -222,7 +222,7 @@ public sealed class BookingMaterialiser : IBookingMaterialiser
         }], null, ct);
 
         _logger.LogInformation("MeetingCancelled appended: {BookingId} ({Reason})", id, reason);
-        return new CancelResult(BookingFound: true, CalendarEventId: booked.CalendarEventId, AlreadyCancelled: false);
+        return new CancelResult(WasBooked: true, CalendarEventId: booked.CalendarEventId, AlreadyCancelled: false);
     }
 
     /// <summary>

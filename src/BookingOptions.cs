@@ -27,4 +27,9 @@ public class BookingOptions
     public TimeSpan ReservationLease { get; set; } = TimeSpan.FromMinutes(5);
 
     public string? AdminApiKey { get; set; }
+
+    /// <summary>Base address of Microsoft Graph, which the live calendar calls.</summary>
+    public string GraphBaseUrl { get; set; } = "https://graph.microsoft.com/v1.0";
+    /// <summary>Base address of the Microsoft sign-in that issues the live calendar's token.</summary>
+    public string LoginBaseUrl { get; set; } = "https://login.microsoftonline.com";
 }

@@ -1,4 +1,3 @@
-using JsonParsableConverter;
 using KurrentDB.Client;
 using MicroPlumberd;
 using Microsoft.Extensions.Configuration;
@@ -6,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
-using MicroPlumberd.CommandBus.Abstractions;
 using MicroPlumberd.Services;
 using EvraNix.Booking.CommandHandlers;
 using EvraNix.Booking.Processors;
@@ -103,7 +101,7 @@ public static class ServiceCollectionExtensions
         if (missing.Count > 0)
             throw new InvalidOperationException(
                 $"{BookingOptions.SectionName}:Calendar:{nameof(CalendarOptions.Mode)} is " +
-                $"'{CalendarOptions.ModeLive}', which writes to the real Microsoft 365 calendar, but " +
+                $"'{CalendarOptions.Live}', which writes to the real Microsoft 365 calendar, but " +
                 $"{string.Join(", ", missing)} {(missing.Count == 1 ? "is" : "are")} missing. Supply the " +
                 $"credentials, or leave {BookingOptions.SectionName}:Calendar:" +
                 $"{nameof(CalendarOptions.Mode)} unset so this deployment uses the recording sink.");

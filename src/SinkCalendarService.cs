@@ -48,7 +48,7 @@ public sealed class SinkCalendarService : ICalendarService, ICalendarSink
                 "The calendar SINK is active: bookings will complete but no O365 event is created and " +
                 "no confirmation email is sent. If this deployment is production, fix the value to " +
                 "exactly '{Live}' (env: Booking__Calendar__Mode=live)",
-                calendar.Mode, CalendarOptions.ModeLive, CalendarOptions.ModeSink, CalendarOptions.ModeLive);
+                calendar.Mode, CalendarOptions.Live, CalendarOptions.Sink, CalendarOptions.Live);
         }
         else
         {

@@ -1,5 +1,4 @@
 using MicroPlumberd;
-using MicroPlumberd.Api;
 using MicroPlumberd.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;

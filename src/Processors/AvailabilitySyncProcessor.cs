@@ -1,5 +1,4 @@
 using MicroPlumberd;
-using MicroPlumberd.Api;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -1,5 +1,5 @@
 using MicroPlumberd;
-using EvraNix.Booking.Domain.BookingCalendarAggregate;
+using static EvraNix.Booking.Domain.BookingCalendarAggregate;
 using EvraNix.Booking.Events;
 using EvraNix.Booking.ValueTypes;
 using System.Collections.Immutable;

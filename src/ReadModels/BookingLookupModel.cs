@@ -9,7 +9,7 @@ namespace EvraNix.Booking.ReadModels;
 /// Read model that indexes bookings by id and by their attached tags.
 /// </summary>
 [EventHandler]
-public partial class BookingLookupModel
+public partial class BookingLookupModel : IEventHandler, ITypeRegister
 {
     private ImmutableDictionary<BookingId, BookingRecord> _bookings = ImmutableDictionary<BookingId, BookingRecord>.Empty;
     private ImmutableHashSet<BookingId> _cancelled = ImmutableHashSet<BookingId>.Empty;
@@ -134,4 +134,20 @@ public partial class BookingLookupModel
             bookings.TryGetValue(id, out var b) ? bookings.SetItem(id, b with { Cancelled = true }) : bookings);
         return Task.CompletedTask;
     }
+
+    Task IEventHandler.Handle(Metadata m, object ev) => Given(m, ev);
+
+    public async Task Given(Metadata m, object ev)
+    {
+        switch (ev)
+        {
+            case MeetingBooked e: await Given(m, e); break;
+            case BookingTagAttached e: await Given(m, e); break;
+            case BookingTagDetached e: await Given(m, e); break;
+            case MeetingCancelled e: await Given(m, e); break;
+            default: throw new ArgumentException("Unknown event type", ev.GetType().Name);
+        }
+    }
+    static IEnumerable<Type> ITypeRegister.Types =>
+        [typeof(MeetingBooked), typeof(BookingTagAttached), typeof(BookingTagDetached), typeof(MeetingCancelled)];
 }
