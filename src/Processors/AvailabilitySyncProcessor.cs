@@ -149,9 +149,10 @@ public class AvailabilitySyncProcessor : BackgroundService
             var startTime = TimeOnly.FromDateTime(localStart.DateTime);
             // Round down to slot boundary
             startTime = new TimeOnly(startTime.Hour, startTime.Minute / 15 * 15);
-            // Adding 14 before dividing rounds partial slots up: a 50-minute block gives (50 + 14)
-            // / 15 = 4 slots, and 60 minutes stays at 4.
-            var durationSlots = ((int)(localEnd - localStart).TotalMinutes + 14) / 15; // Round up
+            // Counted from the rounded-down start, so a block that starts mid-slot still covers its
+            // end. Adding 14 before dividing rounds partial slots up: a 50-minute block gives
+            // (50 + 14) / 15 = 4 slots, and 60 minutes stays at 4.
+            var durationSlots = ((int)(localEnd.DateTime - date.ToDateTime(startTime)).TotalMinutes + 14) / 15; // Round up
             // Busy blocks that start before today or 31 or more days later are ignored.
             var dayIndex = date.DayNumber - weekStart.DayNumber;
             if (dayIndex >= 0 && dayIndex < 31)

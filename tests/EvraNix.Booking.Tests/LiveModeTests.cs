@@ -14,7 +14,7 @@ using static EvraNix.Booking.Tests.BookingHost;
 namespace EvraNix.Booking.Tests;
 
 /// <summary>The program in live mode against the Graph stand-in, started here on a free port,
-/// with one busy hour in the mailbox's calendar before the first sync.</summary>
+/// with a busy 11:10-11:40 in the mailbox's calendar before the first sync.</summary>
 public sealed class LiveHost : BookingHost
 {
     public const string Mailbox = "bookings@evranix.example";
@@ -25,9 +25,9 @@ public sealed class LiveHost : BookingHost
     {
         _graph.StartAsync().GetAwaiter().GetResult();
         var zone = TimeZoneInfo.FindSystemTimeZoneById("Europe/Warsaw");
-        var eleven = BusyDay.ToDateTime(new TimeOnly(11, 0));
-        var start = new DateTimeOffset(eleven, zone.GetUtcOffset(eleven));
-        Graph.CalendarOf(Mailbox).Add(new GraphEvent("busy-1", null, start, start.AddHours(1), new JsonObject { ["subject"] = "Busy" }));
+        var busy = BusyDay.ToDateTime(new TimeOnly(11, 10));
+        var start = new DateTimeOffset(busy, zone.GetUtcOffset(busy));
+        Graph.CalendarOf(Mailbox).Add(new GraphEvent("busy-1", null, start, start.AddMinutes(30), new JsonObject { ["subject"] = "Busy" }));
     }
 
     public GraphStore Graph => _graph.Services.GetRequiredService<GraphStore>();
@@ -70,10 +70,11 @@ public class LiveModeTests(LiveHost host) : IClassFixture<LiveHost>
         var busy = await host.Get<ICalendarService>().GetScheduleAsync(from, from.AddDays(1), "Europe/Warsaw");
 
         var (start, end) = Assert.Single(busy);
-        Assert.Equal((11, 12), (TimeZoneInfo.ConvertTimeBySystemTimeZoneId(start, "Europe/Warsaw").Hour, TimeZoneInfo.ConvertTimeBySystemTimeZoneId(end, "Europe/Warsaw").Hour));
-        var slots = await SlotsAsync(client, $"{LiveHost.BusyDay:yyyy-MM-dd}");
-        Assert.DoesNotContain(slots, s => s.Hour == 11);
-        Assert.Contains(slots, s => s.Hour == 10);
+        Assert.Equal(("11:10", "11:40"), ($"{TimeZoneInfo.ConvertTimeBySystemTimeZoneId(start, "Europe/Warsaw"):HH:mm}", $"{TimeZoneInfo.ConvertTimeBySystemTimeZoneId(end, "Europe/Warsaw"):HH:mm}"));
+        // Busy from the quarter it starts in to the quarter it ends in; the 15-minute gaps keep
+        // 10:15 and 12:00 as the nearest starts.
+        var slots = (await SlotsAsync(client, $"{LiveHost.BusyDay:yyyy-MM-dd}")).Select(s => $"{s:HH:mm}").ToList();
+        Assert.Equal(["10:15", "12:00"], slots.SkipWhile(s => s != "10:15").Take(2));
     }
 
     [Fact]
