@@ -77,7 +77,7 @@ public readonly struct AvailabilityBitmap : IEquatable<AvailabilityBitmap>
         return day * AtomsPerDay + (time.Hour * 60 + time.Minute) / AtomMinutes;
     }
 
-    private bool IsFree(int index) => index >= 0 && index < (Bits?.Length ?? 0) && Bits[index];
+    private bool IsFree(int index) => index >= 0 && index < Bits.Length && Bits[index];
 
     private bool AllFree(int from, int count)
     {
