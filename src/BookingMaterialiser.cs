@@ -26,13 +26,15 @@ public sealed class BookingMaterialiser : IBookingMaterialiser
     readonly IBookingSlotArbiter _arbiter;
     readonly ILogger<BookingMaterialiser> _logger;
     readonly BookingOptions _options;
+    readonly TimeProvider _clock;
 
     public BookingMaterialiser(IPlumberInstance plumber,
                                ICalendarService calendarService,
                                BookingConfigModel configModel,
                                IBookingSlotArbiter arbiter,
                                IOptions<BookingOptions> options,
-                               ILogger<BookingMaterialiser> logger)
+                               ILogger<BookingMaterialiser> logger,
+                               TimeProvider? clock = null)
     {
         _plumber = plumber;
         _calendarService = calendarService;
@@ -42,6 +44,7 @@ public sealed class BookingMaterialiser : IBookingMaterialiser
         // Options are read once at construction, so later configuration changes are not seen by
         // this instance.
         _options = options.Value;
+        _clock = clock ?? TimeProvider.System;
     }
 
     /// <summary>
@@ -266,7 +269,7 @@ public sealed class BookingMaterialiser : IBookingMaterialiser
                     _logger.LogError("Calendar holds no reservation for booked {BookingId}; the slot is not protected", id);
                     return;
                 }
-                calendar.Confirm(id, calendarEventId);
+                calendar.Confirm(id, calendarEventId, _clock.GetUtcNow());
                 await _plumber.SaveChanges(calendar);
                 return;
             }

@@ -110,14 +110,21 @@ public class BookingCalendarAggregate
 
     /// <summary>Upgrade a hold to a confirmed slot. Called once the external calendar
     /// acknowledges — the slot is then long-lived and stops expiring.</summary>
-    public void Confirm(BookingId bookingId, string calendarEventId)
+    public void Confirm(BookingId bookingId, string calendarEventId, DateTimeOffset now)
     {
-        // Unlike Reserve, this does not check IsHeldAt, so a hold whose lease has lapsed can still
-        // be confirmed, and it then blocks again.
-        if (!State.Slots.ContainsKey(bookingId))
+        if (!State.Slots.TryGetValue(bookingId, out var held))
         {
             throw new InvalidOperationException(
                 $"Calendar {Id} holds no reservation for {bookingId}.");
+        }
+
+        // A hold whose lease has lapsed can still be confirmed, and it then blocks again, unless
+        // another booking has meanwhile taken an overlapping window.
+        if (!held.IsHeldAt(now)
+            && State.Slots.FirstOrDefault(s => s.Key != bookingId && s.Value.IsHeldAt(now) && s.Value.Window.Overlaps(held.Window)).Value is { } other)
+        {
+            throw new SlotConflictException(
+                $"Booking {bookingId}'s lapsed hold {held.Window} overlaps {other.MeetingType} {other.Window}.");
         }
 
         // Confirming twice appends a second event; the fold sets Confirmed to true again, so state

@@ -98,12 +98,16 @@ public class ValueTypeTests
 
         // Another booking overlapping the hold is refused; an adjacent one is not.
         Assert.Throws<SlotConflictException>(() => Reserve(BookingId.New(), 12, 15, now));
-        Reserve(BookingId.New(), 12, 30, now);
+        var adjacent = BookingId.New();
+        Reserve(adjacent, 12, 30, now);
         Assert.True(calendar.HasPendingChanges);
         calendar.AckCommitted();
 
-        // Once the first hold's lease has run out, it blocks nothing.
+        // Once the first hold's lease has run out, it blocks nothing, and it can no longer be
+        // confirmed over the booking that took its place; a lapsed hold nothing overlaps can.
         Reserve(BookingId.New(), 11, 45, now + lease);
         Assert.True(calendar.HasPendingChanges);
+        Assert.Throws<SlotConflictException>(() => calendar.Confirm(first, "event-1", now + lease));
+        calendar.Confirm(adjacent, "event-2", now + lease);
     }
 }
