@@ -24,8 +24,8 @@ public class BookingConfirmationProcessor : IEventHandler, ITypeRegister
     private readonly ConcurrentDictionary<BookingId, byte> _confirmedBookings = new();
 
     /// <summary>
-    /// The set starts empty per instance, so it is filled only by the events this handler is given;
-    /// a booking whose sent event it has not yet seen can mail again.
+    /// The set starts empty per instance and is filled by the events this handler is given and by
+    /// the sent events already on a booking's stream.
     /// </summary>
     public BookingConfirmationProcessor(
         IPlumberInstance plumber,
@@ -44,6 +44,11 @@ public class BookingConfirmationProcessor : IEventHandler, ITypeRegister
         // The stream id of the booking, so the sent event later appended lands on the same stream
         // and marks the same key.
         var bookingId = m.StreamId<BookingId>();
+
+        // A replay hands over the booked event before its own sent event, so the booking's
+        // stream is read for one first.
+        await foreach (var _ in _plumber.ReadEventsOfType<BookingConfirmationSent>(m.SourceStreamId))
+            _confirmedBookings.TryAdd(bookingId, 0);
 
         // Skip if already confirmed (replay protection)
         if (_confirmedBookings.ContainsKey(bookingId))

@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using EvraNix.Booking.Processors;
 using EvraNix.Booking.ReadModels;
+using MicroPlumberd;
+using Microsoft.Extensions.DependencyInjection;
 using static EvraNix.Booking.Tests.BookingHost;
 
 namespace EvraNix.Booking.Tests;
@@ -120,6 +123,12 @@ public class HttpJobTests(BookingHost host) : IClassFixture<BookingHost>
             ((string)recorded["date"], (string)recorded["time"], (int)recorded["durationMinutes"]!, (string)recorded["comments"]));
         var email = sink["emails"]!.AsArray().Single(e => (string)e!["recipientEmail"] == "cleo@example.com")!;
         Assert.Equal($"{start:HH:mm}", (string)email["time"]);
+
+        // A new processor replaying the booking's stream, as after a rebuild, mails no second time.
+        var replay = ActivatorUtilities.CreateInstance<BookingConfirmationProcessor>(host.Services);
+        await foreach (var (ev, m) in host.Get<IPlumberInstance>().ReadEventsOfType<object>($"Booking-{(await JsonAsync(booked))["bookingId"]}"))
+            await replay.Given(m, ev);
+        Assert.Single(host.Get<ICalendarSink>().Emails, e => e.RecipientEmail == "cleo@example.com");
     }
 
     [Fact]
