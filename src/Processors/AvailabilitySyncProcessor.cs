@@ -147,22 +147,24 @@ public class AvailabilitySyncProcessor : BackgroundService
             var localEnd = TimeZoneInfo.ConvertTime(end, tz);
             var date = DateOnly.FromDateTime(localStart.DateTime);
             var startTime = TimeOnly.FromDateTime(localStart.DateTime);
+            // A block already in progress when the range starts is marked from its first midnight.
+            if (date < weekStart) (date, startTime) = (weekStart, TimeOnly.MinValue);
             // Round down to slot boundary
             startTime = new TimeOnly(startTime.Hour, startTime.Minute / 15 * 15);
             // Counted from the rounded-down start, so a block that starts mid-slot still covers its
             // end. Adding 14 before dividing rounds partial slots up: a 50-minute block gives
             // (50 + 14) / 15 = 4 slots, and 60 minutes stays at 4.
             var durationSlots = ((int)(localEnd.DateTime - date.ToDateTime(startTime)).TotalMinutes + 14) / 15; // Round up
-            // Busy blocks that start before today or 31 or more days later are ignored.
+            // Busy blocks that start 31 or more days later are ignored.
             var dayIndex = date.DayNumber - weekStart.DayNumber;
             if (dayIndex >= 0 && dayIndex < 31)
             {
                 try
                 {
-                    // A block is marked only from the day its local start falls on, with at most
-                    // 96 slots; MarkBusy throwing out of range is caught below, so that block is
-                    // skipped instead of failing the whole sync.
-                    bitmap = bitmap.MarkBusy(date, startTime, Math.Min(durationSlots, 96));
+                    // A block is marked across every day it covers, up to the bitmap's last slot;
+                    // MarkBusy throwing out of range is caught below, so that block is skipped
+                    // instead of failing the whole sync.
+                    bitmap = bitmap.MarkBusy(date, startTime, Math.Min(durationSlots, (31 - dayIndex) * 96 - (startTime.Hour * 60 + startTime.Minute) / 15));
                 }
                 catch (ArgumentOutOfRangeException)
                 {

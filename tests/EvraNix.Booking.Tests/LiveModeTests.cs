@@ -14,11 +14,14 @@ using static EvraNix.Booking.Tests.BookingHost;
 namespace EvraNix.Booking.Tests;
 
 /// <summary>The program in live mode against the Graph stand-in, started here on a free port,
-/// with a busy 11:10-11:40 in the mailbox's calendar before the first sync.</summary>
+/// with a busy 11:10-11:40 and a block that began yesterday in the mailbox's calendar before the
+/// first sync.</summary>
 public sealed class LiveHost : BookingHost
 {
     public const string Mailbox = "bookings@evranix.example";
     public static readonly DateOnly BusyDay = NextWeekday(DateOnly.FromDateTime(DateTime.UtcNow).AddDays(7));
+    /// <summary>A weekday that the block begun yesterday still covers.</summary>
+    public static readonly DateOnly InProgressDay = NextWeekday(DateOnly.FromDateTime(DateTime.UtcNow).AddDays(2));
     readonly WebApplication _graph = GraphServer.Create(["--urls", "http://127.0.0.1:0"]);
 
     public LiveHost()
@@ -28,6 +31,8 @@ public sealed class LiveHost : BookingHost
         var busy = BusyDay.ToDateTime(new TimeOnly(11, 10));
         var start = new DateTimeOffset(busy, zone.GetUtcOffset(busy));
         Graph.CalendarOf(Mailbox).Add(new GraphEvent("busy-1", null, start, start.AddMinutes(30), new JsonObject { ["subject"] = "Busy" }));
+        Graph.CalendarOf(Mailbox).Add(new GraphEvent("away-1", null, new DateTimeOffset(DateTime.UtcNow.Date.AddDays(-1)),
+            new DateTimeOffset(InProgressDay.ToDateTime(new TimeOnly(22, 0)), TimeSpan.Zero), new JsonObject { ["subject"] = "Away" }));
     }
 
     public GraphStore Graph => _graph.Services.GetRequiredService<GraphStore>();
@@ -75,6 +80,8 @@ public class LiveModeTests(LiveHost host) : IClassFixture<LiveHost>
         // 10:15 and 12:00 as the nearest starts.
         var slots = (await SlotsAsync(client, $"{LiveHost.BusyDay:yyyy-MM-dd}")).Select(s => $"{s:HH:mm}").ToList();
         Assert.Equal(["10:15", "12:00"], slots.SkipWhile(s => s != "10:15").Take(2));
+        // A block that began before today and runs on for days keeps each of its days busy.
+        Assert.DoesNotContain(LiveHost.InProgressDay, (await client.GetFromJsonAsync<List<DateOnly>>("/api/booking/dates"))!);
     }
 
     [Fact]
