@@ -99,7 +99,13 @@ public sealed class SinkCalendarService : ICalendarService, ICalendarSink
             DateTimeOffset.UtcNow, transactionId);
 
         lock (_gate)
+        {
+            // Looked up again under the lock that appends, so two concurrent creates with one
+            // transaction id record it once.
+            var raced = transactionId is null ? null : _events.FirstOrDefault(e => e.TransactionId == transactionId);
+            if (raced is not null) return Task.FromResult(raced.EventId);
             Append(_events, recorded);
+        }
 
         _logger.LogWarning(
             "SINK: calendar event NOT created. Would have created {EventId} for {Name} <{Email}> on {Date} at {Time} ({Duration}, {TimeZone})",

@@ -11,6 +11,7 @@ public class BookingCalendarModel : IEventHandler, ITypeRegister
 {
     private ImmutableDictionary<BookingId, HeldSlot> _slots = ImmutableDictionary<BookingId, HeldSlot>.Empty;
     private ImmutableHashSet<BookingId> _freed = ImmutableHashSet<BookingId>.Empty;
+    private readonly Lock _gate = new();
 
     /// <summary>Holds that still occupy a slot on <paramref name="now"/>: a confirmed booking or a reservation within its lease.</summary>
     public IReadOnlyList<HeldSlot> HeldSlots(DateTimeOffset now) =>
@@ -59,17 +60,22 @@ public class BookingCalendarModel : IEventHandler, ITypeRegister
     {
         // Once freed, an id is never held again, so a reserve or book event arriving after its
         // release or cancel cannot bring the hold back.
-        if (_freed.Contains(id))
-            return;
-        ImmutableInterlocked.Update(ref _slots, slots => slots.SetItem(id, slot));
+        lock (_gate)
+        {
+            if (_freed.Contains(id))
+                return;
+            ImmutableInterlocked.Update(ref _slots, slots => slots.SetItem(id, slot));
+        }
     }
 
     private void Free(BookingId id)
     {
-        // The id is marked freed before removal so a concurrent Hold sees it and does not add it
-        // back.
-        ImmutableInterlocked.Update(ref _freed, freed => freed.Add(id));
-        ImmutableInterlocked.Update(ref _slots, slots => slots.Remove(id));
+        // Under the same lock as Hold's check, so a concurrent Hold does not add the id back.
+        lock (_gate)
+        {
+            ImmutableInterlocked.Update(ref _freed, freed => freed.Add(id));
+            ImmutableInterlocked.Update(ref _slots, slots => slots.Remove(id));
+        }
     }
 
     Task IEventHandler.Handle(Metadata m, object ev) => Given(m, ev);
