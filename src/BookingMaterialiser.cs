@@ -242,10 +242,10 @@ public sealed class BookingMaterialiser : IBookingMaterialiser
         // The reference counts toward the limit, and duplicates are removed first. A reference
         // plus 16 distinct tags makes 17 and is rejected; a reference repeated among 16 tags makes
         // 16 and passes.
-        if (set.Count > 16)
+        if (set.Count > BookMeeting.MaxTagsPerBooking)
             throw new BookingFaultException(
                 "too_many_tags",
-                $"A booking carries at most {16} keys.",
+                $"A booking carries at most {BookMeeting.MaxTagsPerBooking} keys.",
                 HttpStatusCode.BadRequest);
         return set;
     }

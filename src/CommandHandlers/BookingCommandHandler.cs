@@ -160,10 +160,10 @@ public partial class BookingCommandHandler : ICommandHandler<BookingId, BookMeet
         }
         // This check comes after the Contains test on purpose. Re-attaching a tag already on a
         // booking that holds 16 stays a no-op rather than a too_many_tags fault.
-        if (current.Count >= 16)
+        if (current.Count >= BookMeeting.MaxTagsPerBooking)
         {
             throw new BookingFaultException("too_many_tags",
-                $"A booking carries at most {16} keys.", HttpStatusCode.BadRequest);
+                $"A booking carries at most {BookMeeting.MaxTagsPerBooking} keys.", HttpStatusCode.BadRequest);
         }
 
         await _plumber.AppendEvents(BookingStream(id), StreamState.Any,
@@ -205,11 +205,11 @@ public partial class BookingCommandHandler : ICommandHandler<BookingId, BookMeet
         // plus 16 other distinct tags gives 17 and fails, while a reference plus 16 tags that
         // include it gives 16 and passes.
         foreach (var t in cmd.Tags ?? Array.Empty<ExternalReference>()) if (!tags.Contains(t)) tags.Add(t);
-        if (tags.Count > 16)
+        if (tags.Count > BookMeeting.MaxTagsPerBooking)
         {
             _logger.LogWarning("BookMeeting validation failed: too_many_tags ({BookingId}, {Count})", id, tags.Count);
             throw new BookingFaultException("too_many_tags",
-                $"A booking carries at most {16} keys.", HttpStatusCode.BadRequest);
+                $"A booking carries at most {BookMeeting.MaxTagsPerBooking} keys.", HttpStatusCode.BadRequest);
         }
         return tags;
     }
