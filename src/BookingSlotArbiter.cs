@@ -84,12 +84,11 @@ public sealed class BookingSlotArbiter : IBookingSlotArbiter
         var now = _clock.GetUtcNow();
         // Both sides are compared as UTC instants, so the notice check does not depend on the
         // server's local zone.
-        var utcTimeNow = new DateTimeOffset(slotStart.UtcDateTime, TimeSpan.Zero) - now;
-        if (utcTimeNow < cfg.MinAdvanceTime)
+        var timeUntilSlot = new DateTimeOffset(slotStart.UtcDateTime, TimeSpan.Zero) - now;
+        if (timeUntilSlot < cfg.MinAdvanceTime)
         {
             _logger.LogWarning("Reserve refused: too_close ({BookingId}, slot={SlotUtc}, now={Now})", id, slotStart.UtcDateTime, now);
-            var reason = "too_close";
-            throw new BookingFaultException(reason, $"Please choose a slot at least {cfg.MinAdvanceTime.TotalHours:0} hours from now.", HttpStatusCode.BadRequest);
+            throw new BookingFaultException("too_close", $"Please choose a slot at least {cfg.MinAdvanceTime.TotalHours:0} hours from now.", HttpStatusCode.BadRequest);
         }
 
         // One load-and-retry sequence; two concurrent reserves serialise on the calendar

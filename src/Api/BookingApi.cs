@@ -302,9 +302,9 @@ namespace EvraNix.Booking.Api
             if (request.DateTime != null && DateTimeOffset.TryParse(request.DateTime, out var dto))
             { 
                 var tz = TimeZoneInfo.FindSystemTimeZoneById(configModel.Config.TimeZone);
-                var tmp = TimeZoneInfo.ConvertTime(dto, tz);
-                date = DateOnly.FromDateTime(tmp.DateTime);
-                time = TimeOnly.FromDateTime(tmp.DateTime);
+                var local = TimeZoneInfo.ConvertTime(dto, tz);
+                date = DateOnly.FromDateTime(local.DateTime);
+                time = TimeOnly.FromDateTime(local.DateTime);
             }
             else
             {

@@ -102,15 +102,15 @@ public class AvailabilitySyncProcessor : BackgroundService
         await _plumber.AppendEvent(new AvailabilitySyncChecked { At = DateTimeOffset.UtcNow, Changed = changed }, _options.StreamId);
     }
 
-    private AvailabilityBitmap BuildBitmap(DateOnly weekStart, IReadOnlyList<(DateTimeOffset Start, DateTimeOffset End)> busyBlocks, TimeZoneInfo tz)
+    private AvailabilityBitmap BuildBitmap(DateOnly startDate, IReadOnlyList<(DateTimeOffset Start, DateTimeOffset End)> busyBlocks, TimeZoneInfo tz)
     {
         // Start with all free (nothing busy except working-hours-outside and weekends)
-        var bitmap = AvailabilityBitmap.Create(weekStart, allFree: true);
+        var bitmap = AvailabilityBitmap.Create(startDate, allFree: true);
 
         // Mark weekdays outside working hours as busy
         for (int d = 0; d < 31; d++) // Covers up to ~4.5 weeks
         {
-            var date = weekStart.AddDays(d);
+            var date = startDate.AddDays(d);
             var dow = date.DayOfWeek;
             if (dow == DayOfWeek.Saturday || dow == DayOfWeek.Sunday)
             {
@@ -148,7 +148,7 @@ public class AvailabilitySyncProcessor : BackgroundService
             var date = DateOnly.FromDateTime(localStart.DateTime);
             var startTime = TimeOnly.FromDateTime(localStart.DateTime);
             // A block already in progress when the range starts is marked from its first midnight.
-            if (date < weekStart) (date, startTime) = (weekStart, TimeOnly.MinValue);
+            if (date < startDate) (date, startTime) = (startDate, TimeOnly.MinValue);
             // Round down to slot boundary
             startTime = new TimeOnly(startTime.Hour, startTime.Minute / 15 * 15);
             // Counted from the rounded-down start, so a block that starts mid-slot still covers its
@@ -156,7 +156,7 @@ public class AvailabilitySyncProcessor : BackgroundService
             // (50 + 14) / 15 = 4 slots, and 60 minutes stays at 4.
             var durationSlots = ((int)(localEnd.DateTime - date.ToDateTime(startTime)).TotalMinutes + 14) / 15; // Round up
             // Busy blocks that start 31 or more days later are ignored.
-            var dayIndex = date.DayNumber - weekStart.DayNumber;
+            var dayIndex = date.DayNumber - startDate.DayNumber;
             if (dayIndex >= 0 && dayIndex < 31)
             {
                 try
