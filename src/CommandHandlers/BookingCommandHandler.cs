@@ -96,12 +96,12 @@ public partial class BookingCommandHandler : ICommandHandler<BookingId, BookMeet
             if (string.IsNullOrWhiteSpace(cmd.Name))
             {
                 _logger.LogWarning("BookMeeting validation failed: name_required ({BookingId})", id);
-                throw new BookingFaultException("name_required", "Name is required.", System.Net.HttpStatusCode.BadRequest);
+                throw new BookingFaultException("name_required", "Name is required.", HttpStatusCode.BadRequest);
             }
             if (string.IsNullOrWhiteSpace(cmd.Email) || !IsValidEmail(cmd.Email))
             {
                 _logger.LogWarning("BookMeeting validation failed: invalid_email ({BookingId})", id);
-                throw new BookingFaultException("invalid_email", "Please enter a valid email address.", System.Net.HttpStatusCode.BadRequest);
+                throw new BookingFaultException("invalid_email", "Please enter a valid email address.", HttpStatusCode.BadRequest);
             }
         }
         else if (!string.IsNullOrWhiteSpace(cmd.Name) ||

@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using MicroPlumberd;
 
 using EvraNix.Booking.Events;
@@ -218,7 +219,7 @@ public class BookingCalendarAggregate
         /// <summary>
         /// The key is BookingId, so one booking maps to at most one hold per calendar.
         /// </summary>
-        public System.Collections.Immutable.ImmutableDictionary<BookingId, HeldSlot> Slots { get; init; } =
-            System.Collections.Immutable.ImmutableDictionary<BookingId, HeldSlot>.Empty;
+        public ImmutableDictionary<BookingId, HeldSlot> Slots { get; init; } =
+            ImmutableDictionary<BookingId, HeldSlot>.Empty;
     }
 }

@@ -1,3 +1,5 @@
+using EvraNix.Booking.ValueTypes;
+
 namespace EvraNix.Booking.ReadModels;
 
 /// <summary>
@@ -12,7 +14,7 @@ public record BookingConfig(
     TimeSpan MinAdvanceTime,
     int MaxDaysAhead,
     string TimeZone,
-    IReadOnlyList<EvraNix.Booking.ValueTypes.MeetingTypeSpec>? MeetingTypes = null)
+    IReadOnlyList<MeetingTypeSpec>? MeetingTypes = null)
 {
     /// <summary>Defaults: 30-minute meeting, 15-min buffer either side, 4-hour advance floor, 14-day horizon.</summary>
     public static readonly BookingConfig Default = new(
@@ -24,25 +26,25 @@ public record BookingConfig(
         TimeZone: "Europe/Warsaw",
         MeetingTypes:
         [
-            new EvraNix.Booking.ValueTypes.MeetingTypeSpec(EvraNix.Booking.ValueTypes.MeetingTypeKey.Standard, TimeSpan.FromMinutes(30)),
-            new EvraNix.Booking.ValueTypes.MeetingTypeSpec(EvraNix.Booking.ValueTypes.MeetingTypeKey.Demo, TimeSpan.FromMinutes(60)),
+            new MeetingTypeSpec(MeetingTypeKey.Standard, TimeSpan.FromMinutes(30)),
+            new MeetingTypeSpec(MeetingTypeKey.Demo, TimeSpan.FromMinutes(60)),
         ]);
 
     /// <summary>The configured list, or — when unset — just the Standard type at
     /// <see cref="MeetingDuration"/>, so a config with no explicit types still behaves as
     /// before.</summary>
-    public IReadOnlyList<EvraNix.Booking.ValueTypes.MeetingTypeSpec> Types =>
+    public IReadOnlyList<MeetingTypeSpec> Types =>
         MeetingTypes is { Count: > 0 } list
             ? list
-            : [new EvraNix.Booking.ValueTypes.MeetingTypeSpec(EvraNix.Booking.ValueTypes.MeetingTypeKey.Standard, MeetingDuration)];
+            : [new MeetingTypeSpec(MeetingTypeKey.Standard, MeetingDuration)];
 
     /// <summary>True when a type of this kind is configured.</summary>
-    public bool HasType(EvraNix.Booking.ValueTypes.MeetingTypeKey key) =>
+    public bool HasType(MeetingTypeKey key) =>
         Types.Any(t => t.Key == key);
 
     /// <summary>Duration of a configured kind; throws for an unknown kind (a booking of
     /// a kind the host chose not to provision is a programming error, fail fast).</summary>
-    public TimeSpan DurationFor(EvraNix.Booking.ValueTypes.MeetingTypeKey key)
+    public TimeSpan DurationFor(MeetingTypeKey key)
     {
         // Types is never empty: an unset or empty MeetingTypes yields Standard at MeetingDuration,
         // so an unconfigured Standard key still resolves. If two specs share a key, the first in

@@ -1,3 +1,5 @@
+using EvraNix.Booking.ValueTypes;
+
 namespace EvraNix.Booking.ReadModels;
 
 /// <summary>
@@ -7,32 +9,32 @@ namespace EvraNix.Booking.ReadModels;
 /// <see cref="Cancelled"/>); generic optional tags round out what the UI might need.
 /// </summary>
 public sealed record BookingRecord(
-    EvraNix.Booking.ValueTypes.BookingId Id,
-    EvraNix.Booking.ValueTypes.ExternalReference? Reference,
+    BookingId Id,
+    ExternalReference? Reference,
     string Name,
     string Email,
     DateOnly Date,
     TimeOnly Time,
     TimeSpan Duration,
-    EvraNix.Booking.ValueTypes.MeetingTypeKey MeetingType,
+    MeetingTypeKey MeetingType,
     string? CalendarEventId,
     bool Cancelled,
-    IReadOnlyList<EvraNix.Booking.ValueTypes.ExternalReference>? Tags = null)
+    IReadOnlyList<ExternalReference>? Tags = null)
 {
     /// <summary>The booked span — start time through <see cref="Duration"/>.</summary>
-    public EvraNix.Booking.ValueTypes.MeetingWindow Window =>
-        EvraNix.Booking.ValueTypes.MeetingWindow.For(Date, Time, Duration);
+    public MeetingWindow Window =>
+        MeetingWindow.For(Date, Time, Duration);
 
     /// <summary>All external references this booking carries — the single
     /// <see cref="Reference"/> folded into a one-element collection when <see cref="Tags"/>
     /// is unset, the authoritative (and there: only) collection when it is set.</summary>
-    public IReadOnlyList<EvraNix.Booking.ValueTypes.ExternalReference> TagSet =>
-        Tags ?? (Reference.HasValue ? new[] { Reference.Value } : Array.Empty<EvraNix.Booking.ValueTypes.ExternalReference>());
+    public IReadOnlyList<ExternalReference> TagSet =>
+        Tags ?? (Reference.HasValue ? new[] { Reference.Value } : Array.Empty<ExternalReference>());
 
     /// <summary>True when this booking carries <paramref name="tag"/> among its external
     /// references — point lookup, the way a caller addresses "the booking I made for X".
     /// Carrying a tag is membership, not exclusive ownership: a booking carrying both X
     /// and Y is found by either.</summary>
-    public bool Carries(EvraNix.Booking.ValueTypes.ExternalReference tag) =>
+    public bool Carries(ExternalReference tag) =>
         TagSet.Contains(tag);
 }
