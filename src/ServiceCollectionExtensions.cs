@@ -43,7 +43,7 @@ public static class ServiceCollectionExtensions
                 // Checked before anything is registered, so a live mode with incomplete
                 // credentials fails at start-up rather than on the first booking.
                 RequireGraphCredentials(schedulingOptions);
-                services.AddHttpClient<ICalendarService, O365CalendarService>();
+                services.AddHttpClient<ICalendarService, CalendarService>();
             }
             else
             {

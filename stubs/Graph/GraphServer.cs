@@ -1,5 +1,5 @@
 // Stand-in for Microsoft Graph and the Microsoft sign-in, which can't be reached here. It serves
-// only what the booking service's O365CalendarService calls, keeps everything in memory (lost at
+// only what the booking service's CalendarService calls, keeps everything in memory (lost at
 // restart) and prints what it is sent. The sign-in part is a plain stand-in: it issues a token to
 // any client that presents client credentials.
 using System.Collections.Concurrent;

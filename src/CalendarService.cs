@@ -15,18 +15,18 @@ namespace EvraNix.Booking;
 /// that mailbox. It signs in as the application (client credentials) and keeps the token until it
 /// expires.
 /// </summary>
-public sealed class O365CalendarService : ICalendarService
+public sealed class CalendarService : ICalendarService
 {
     private const string GraphScope = "https://graph.microsoft.com/.default";
 
     private readonly HttpClient _http;
     private readonly BookingOptions _options;
-    private readonly ILogger<O365CalendarService> _logger;
+    private readonly ILogger<CalendarService> _logger;
     private readonly SemaphoreSlim _tokenGate = new(1, 1);
     private string _token;
     private DateTimeOffset _tokenExpiresAt;
 
-    public O365CalendarService(HttpClient http, IOptions<BookingOptions> options, ILogger<O365CalendarService> logger)
+    public CalendarService(HttpClient http, IOptions<BookingOptions> options, ILogger<CalendarService> logger)
     {
         _http = http;
         _options = options.Value;
