@@ -82,22 +82,15 @@ public class BookingCalendarAggregate
         // before becomes 11:45 to 12:30.
         var window = MeetingWindow.For(date, time, duration).Pad(gapBefore, gapAfter);
 
-        foreach (var (otherId, heldSlot) in State.Slots)
+        if (OtherHoldOverlapping(bookingId, window, now) is { } heldSlot)
         {
-            // Lapsed pending holds stay in Slots until released but no longer block; the booking's
-            // own entry is skipped because it was handled above.
-            if (otherId == bookingId || !heldSlot.IsHeldAt(now)) continue;
-
-            if (heldSlot.Window.Overlaps(window))
-            {
-                throw new SlotConflictException(
-                    $"{meetingType} at {date:yyyy-MM-dd} {time:HH\\:mm} overlaps " +
-                    $"{heldSlot.MeetingType} {heldSlot.Window}.");
-            }
+            throw new SlotConflictException(
+                $"{meetingType} at {date:yyyy-MM-dd} {time:HH\\:mm} overlaps " +
+                $"{heldSlot.MeetingType} {heldSlot.Window}.");
         }
 
         // The check above reads only folded state; two replicas deciding from the same version are
-        // kept apart by the store's append rules, not by this loop.
+        // kept apart by the store's append rules, not by this check.
         AppendPendingChange(new SlotReserved
         {
             BookingId = bookingId,
@@ -121,8 +114,7 @@ public class BookingCalendarAggregate
 
         // A hold whose lease has lapsed can still be confirmed, and it then blocks again, unless
         // another booking has meanwhile taken an overlapping window.
-        if (!held.IsHeldAt(now)
-            && State.Slots.FirstOrDefault(s => s.Key != bookingId && s.Value.IsHeldAt(now) && s.Value.Window.Overlaps(held.Window)).Value is { } other)
+        if (!held.IsHeldAt(now) && OtherHoldOverlapping(bookingId, held.Window, now) is { } other)
         {
             throw new SlotConflictException(
                 $"Booking {bookingId}'s lapsed hold {held.Window} overlaps {other.MeetingType} {other.Window}.");
@@ -131,6 +123,19 @@ public class BookingCalendarAggregate
         // Confirming twice appends a second event; the fold sets Confirmed to true again, so state
         // does not change.
         AppendPendingChange(new SlotConfirmed { BookingId = bookingId, CalendarEventId = calendarEventId });
+    }
+
+    /// <summary>The first live hold of another booking that overlaps <paramref name="window"/>.
+    /// Lapsed pending holds stay in Slots until released but no longer block, and the booking's
+    /// own entry is skipped.</summary>
+    private HeldSlot? OtherHoldOverlapping(BookingId bookingId, MeetingWindow window, DateTimeOffset now)
+    {
+        foreach (var (otherId, heldSlot) in State.Slots)
+        {
+            if (otherId == bookingId || !heldSlot.IsHeldAt(now)) continue;
+            if (heldSlot.Window.Overlaps(window)) return heldSlot;
+        }
+        return null;
     }
 
     /// <summary>Free a hold. Idempotent — releasing nothing, or twice, appends nothing. Releasing
