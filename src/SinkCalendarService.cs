@@ -70,25 +70,6 @@ public sealed class SinkCalendarService : ICalendarService, ICalendarSink
         string? comments,
         string? transactionId)
     {
-        // A retried command must not yield a second calendar entry: the same transaction id
-        // returns the event already recorded for it.
-        if (transactionId is not null)
-        {
-            lock (_gate)
-            {
-                // Only events still held are searched. Once an event has been dropped past
-                // Capacity, the same transaction id is recorded again with a new entry.
-                var existing = _events.FirstOrDefault(e => e.TransactionId == transactionId);
-                if (existing is not null)
-                {
-                    _logger.LogInformation(
-                        "SINK: calendar event {EventId} already exists for transaction {TransactionId}; not duplicated",
-                        existing.EventId, transactionId);
-                    return Task.FromResult(existing.EventId);
-                }
-            }
-        }
-
         // Derived from the booking rather than random, so a resend of the same booking yields
         // the same id.
         var eventId = FakeEventId(attendeeEmail, date, time, duration);
@@ -100,10 +81,19 @@ public sealed class SinkCalendarService : ICalendarService, ICalendarSink
 
         lock (_gate)
         {
-            // Looked up again under the lock that appends, so two concurrent creates with one
-            // transaction id record it once.
-            var raced = transactionId is null ? null : _events.FirstOrDefault(e => e.TransactionId == transactionId);
-            if (raced is not null) return Task.FromResult(raced.EventId);
+            // A retried command must not yield a second calendar entry: the same transaction id
+            // returns the event already recorded for it. The lookup and the append share one lock,
+            // so two concurrent creates with one transaction id record it once.
+            // Only events still held are searched. Once an event has been dropped past
+            // Capacity, the same transaction id is recorded again with a new entry.
+            var existing = transactionId is null ? null : _events.FirstOrDefault(e => e.TransactionId == transactionId);
+            if (existing is not null)
+            {
+                _logger.LogInformation(
+                    "SINK: calendar event {EventId} already exists for transaction {TransactionId}; not duplicated",
+                    existing.EventId, transactionId);
+                return Task.FromResult(existing.EventId);
+            }
             Append(_events, recorded);
         }
 
